@@ -1,0 +1,12 @@
+internal static class ApplicationConfiguration
+{
+    /// <summary>
+    /// Must run before the first form is created, or these settings fail.
+    /// </summary>
+    public static void Initialize()
+    {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetHighDpiMode(HighDpiMode.SystemAware);
+    }
+}
