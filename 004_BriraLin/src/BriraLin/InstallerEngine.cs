@@ -198,7 +198,7 @@ namespace BriraLin
                 cancellationToken.ThrowIfCancellationRequested();
                 // For example, with a 1200 ms minimum, 1130 ms elapsed sleeps 40 ms and 1195 ms
                 // elapsed sleeps 5 ms.
-                Thread.Sleep(Math.Clamp((int)(minimumMs - stage.ElapsedMilliseconds), 1, 40));
+                Thread.Sleep(Math.Min(Math.Max((int)(minimumMs - stage.ElapsedMilliseconds), 1), 40));
             }
         }
 
@@ -322,7 +322,7 @@ namespace BriraLin
                 while (wait > 0)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    var pauseMs = Math.Clamp(wait, 1, 40);
+                    var pauseMs = Math.Min(Math.Max(wait, 1), 40);
                     Thread.Sleep(pauseMs);
                     wait -= pauseMs;
                 }
@@ -354,7 +354,7 @@ namespace BriraLin
         /// Attribute errors are ignored, and the final delete still throws if something stays
         /// locked.
         /// </summary>
-        private static void DeleteDirectoryRobust(string path)
+        internal static void DeleteDirectoryRobust(string path)
         {
             if (!Directory.Exists(path))
             {
@@ -392,7 +392,7 @@ namespace BriraLin
         /// Logging never throws, so a log failure cannot abort an install or hide the original
         /// error.
         /// </summary>
-        private static void Log(string message)
+        internal static void Log(string message)
         {
             try
             {
