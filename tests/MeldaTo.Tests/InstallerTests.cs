@@ -28,7 +28,8 @@ namespace MeldaTo.Tests
         private sealed class Recorder : IProgress<InstallProgress>
         {
             internal readonly List<int> Percents = new List<int>();
-            public void Report(InstallProgress value) { Percents.Add(value.Percent); }
+            internal Action<InstallProgress> OnReport = delegate { };
+            public void Report(InstallProgress value) { Percents.Add(value.Percent); OnReport(value); }
         }
 
         [Fact]
@@ -62,6 +63,17 @@ namespace MeldaTo.Tests
         {
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => InstallerEngine.InstallAsync(null, new CancellationToken(true)));
             Assert.False(Directory.Exists(BundlePath));
+        }
+
+        [Fact]
+        public async Task AnInstallCancelledWhileVerifyingLeavesNothingBehind()
+        {
+            var cancellation = new CancellationTokenSource();
+            var progress = new Recorder();
+            progress.OnReport = p => { if (p.Percent == 25) cancellation.Cancel(); };
+
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => InstallerEngine.InstallAsync(progress, cancellation.Token));
+            Assert.Empty(Directory.GetFileSystemEntries(InstallerSettings.PluginsRoot));
         }
 
         [Fact]

@@ -101,10 +101,10 @@ namespace BriraLin
             }
 
             Directory.CreateDirectory(stagingPath);
-            HoldStage(stage, InstallerSettings.StageVerifyMs, cancellationToken);
 
             try
             {
+                HoldStage(stage, InstallerSettings.StageVerifyMs, cancellationToken);
                 ExtractBundleToStaging(archive, stagingPath, progress, cancellationToken);
 
                 // This is checked on disk rather than in the archive listing, because only the
