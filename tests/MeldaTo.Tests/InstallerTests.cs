@@ -77,6 +77,23 @@ namespace MeldaTo.Tests
         }
 
         [Fact]
+        public async Task AnInstallCancelledOnceThePreviousBundleIsRemovedStillCompletesAndRegisters()
+        {
+            Directory.CreateDirectory(BundlePath);
+            File.WriteAllText(Path.Combine(BundlePath, "PackageContents.xml"), "previous version");
+            var cancellation = new CancellationTokenSource();
+            var progress = new Recorder();
+            progress.OnReport = p => { if (p.Percent == 75) cancellation.Cancel(); };
+
+            InstallResult result = await InstallerEngine.InstallAsync(progress, cancellation.Token);
+
+            Assert.Equal(BundlePath, result.InstallPath);
+            Assert.True(File.Exists(Path.Combine(BundlePath, "Contents", "Revit", "2024", "MeldaTo.Revit.2024.addin")));
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(InstallerSettings.UninstallRegistryPath))
+                Assert.Equal(BundlePath, key.GetValue("InstallLocation"));
+        }
+
+        [Fact]
         public void UninstallRemovesTheBundleAndItsEntry()
         {
             Directory.CreateDirectory(Path.Combine(BundlePath, "Contents"));

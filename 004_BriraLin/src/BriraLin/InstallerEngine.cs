@@ -114,8 +114,8 @@ namespace BriraLin
                     throw new InvalidDataException("The installation package is incomplete. PackageContents.xml is missing from MeldaTo.bundle.");
                 }
 
-                // This is the last cancellation point at which the previous bundle is still in
-                // place.
+                // This is the last cancellation point: the previous bundle is still in place, and
+                // once it is removed the remaining stages run to the end.
                 cancellationToken.ThrowIfCancellationRequested();
 
                 // Keep the existing bundle untouched until the replacement is fully staged and verified.
@@ -130,14 +130,14 @@ namespace BriraLin
                     DeleteDirectoryRobust(targetPath);
                 }
 
-                HoldStage(stage, InstallerSettings.StageRemoveMs, cancellationToken);
+                HoldStage(stage, InstallerSettings.StageRemoveMs, CancellationToken.None);
 
                 stage.Restart();
                 progress?.Report(new InstallProgress(90, "Installing MeldaTo tools...", InstallerSettings.StageInstallMs));
                 // Directory.Move throws if targetPath exists, so the old folder has to be deleted
                 // first.
                 Directory.Move(stagingPath, targetPath);
-                HoldStage(stage, InstallerSettings.StageInstallMs, cancellationToken);
+                HoldStage(stage, InstallerSettings.StageInstallMs, CancellationToken.None);
 
                 stage.Restart();
                 progress?.Report(new InstallProgress(100, "Finalizing installation...", InstallerSettings.StageFinalizeMs));
@@ -149,7 +149,7 @@ namespace BriraLin
                 // Registered only after the moved bundle is confirmed, so the uninstall entry is
                 // written only for a complete install.
                 UninstallManager.Register();
-                HoldStage(stage, InstallerSettings.StageFinalizeMs, cancellationToken);
+                HoldStage(stage, InstallerSettings.StageFinalizeMs, CancellationToken.None);
 
                 Log("Installation completed successfully.");
                 // This second 100% report only carries the completion message.
