@@ -269,7 +269,6 @@ namespace BriraLin
             // passing the check below.
             var stagingRoot = Path.GetFullPath(stagingPath) + Path.DirectorySeparatorChar;
             var extractStage = Stopwatch.StartNew();
-            const int extractionMinimumMs = 3000;
             var filesExtracted = 0;
             var lastProgressPercent = 25;
 
@@ -317,7 +316,7 @@ namespace BriraLin
                 var fileProgress = (double)filesExtracted / totalFiles;
                 // Spreads 3000 ms over the files. With 4 files, at least 1500 ms must have passed
                 // after the second file.
-                var minimumElapsedMs = (int)Math.Round(extractionMinimumMs * fileProgress);
+                var minimumElapsedMs = (int)Math.Round(InstallerSettings.StageExtractMs * fileProgress);
                 var wait = (int)(minimumElapsedMs - extractStage.ElapsedMilliseconds);
                 while (wait > 0)
                 {
@@ -339,7 +338,7 @@ namespace BriraLin
             }
 
             // Guarantees the full 3000 ms before 65 is reported.
-            HoldStage(extractStage, extractionMinimumMs, cancellationToken);
+            HoldStage(extractStage, InstallerSettings.StageExtractMs, cancellationToken);
             progress?.Report(new InstallProgress(65, "Extracting MeldaTo files...", 120));
         }
 
