@@ -12,10 +12,7 @@ namespace MeldaTo.Shared
     /// </summary>
     internal static class RibbonModelLayout
     {
-        /// <summary>
-        /// This must stay equal to RibbonLayout.ToolWidth.
-        /// </summary>
-        internal const double ToolWidth = 112d;
+        internal const double ToolWidth = RibbonLayout.ToolWidth;
         internal const double ManageWidth = 88d;
         internal const double ManageHeight = 26d;
         /// <summary>
